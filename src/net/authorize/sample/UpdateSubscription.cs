@@ -1,0 +1,52 @@
+using System;
+
+
+using AuthorizeNet.Api.Contracts.V1;
+using AuthorizeNet.Api.Controllers;
+using AuthorizeNet.Api.Controllers.Bases;
+using AuthorizeNet;
+using Microsoft.Xrm.Sdk;
+
+namespace net.authorize.sample
+{
+    public class UpdateSubscription
+    {
+        /// <summary>
+        /// Sets the gateway environment and credentials as static state shared by every controller
+        /// in the process, so whichever call ran last decides the values other threads see.
+        /// </summary>
+        public static ARBUpdateSubscriptionResponse Run(string ApiLoginID, string ApiTransactionKey, string subscriptionId, ARBSubscriptionType subscriptionType , ITracingService _tracing)
+        {
+            Console.WriteLine("Update Subscription Sample");
+
+            // Always targets the sandbox, so updates made here never reach live subscriptions.
+            ApiOperationBase<ANetApiRequest, ANetApiResponse>.RunEnvironment = AuthorizeNet.Environment.SANDBOX;
+
+            ApiOperationBase<ANetApiRequest, ANetApiResponse>.MerchantAuthentication = new merchantAuthenticationType()
+            {
+                name = ApiLoginID,
+                ItemElementName = ItemChoiceType.transactionKey,
+                Item = ApiTransactionKey,
+            };
+            // define the request
+            var request = new ARBUpdateSubscriptionRequest();
+            request.subscription = subscriptionType;
+            request.subscriptionId = subscriptionId;
+
+            // instantiate the controller that will call the service
+            var controller = new ARBUpdateSubscriptionController(request);
+            // Exec is given the tracing service before Execute sends the request; keep this order
+            // if the tracing output is relied on.
+            controller.Exec(_tracing);
+
+            controller.Execute();
+
+            // get the response from the service (errors contained if any)
+            var response = controller.GetApiResponse();
+
+            // The response can carry error messages instead of a success result, so callers must
+            // check it.
+            return response;
+        }
+    }
+}
