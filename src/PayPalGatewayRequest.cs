@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using CreditCardProcessing_Plugin.PayPalGateway;
+using CreditCardProcessing_Plugin;
 
 /// <summary>
 /// Holds the fields of one card gateway call and turns them into the encoded name-value body
@@ -8,7 +8,7 @@ using CreditCardProcessing_Plugin.PayPalGateway;
 /// </summary>
 public class PayPalGatewayRequest
 {
-        private PayPalGateway.ConnectionMode _serverType;
+        private ConnectionMode _serverType;
         private string _userName = "";
         private string _passWord = "";
         private string _version = "";
@@ -41,7 +41,7 @@ public class PayPalGatewayRequest
         public PayPalGatewayRequest()
         { }
 
-        public PayPalGateway.ConnectionMode ServerType
+        public ConnectionMode ServerType
         {
                 get { return _serverType; }
                 set { _serverType = value; }

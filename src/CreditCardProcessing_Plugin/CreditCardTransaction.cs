@@ -333,7 +333,7 @@ namespace CreditCardProcessing_Plugin
                                                     //Fill the Constructor    
                                                     PayPalGatewayRequest objRequest = new PayPalGatewayRequest();
                                                     //Constructing the request Type    
-                                                    ((PayPalGatewayRequest)objRequest).ServerType = authoriseEntity.Contains("mtccc_connectiontype") ? (Convert.ToBoolean(authoriseEntity.Attributes["mtccc_connectiontype"]) ? ConnectionMode.ConnectLive : ConnectionMode.Test) : ConnectionMode.Test;
+                                                    ((PayPalGatewayRequest)objRequest).ServerType = authoriseEntity.Contains("mtccc_connectiontype") ? (Convert.ToBoolean(authoriseEntity.Attributes["mtccc_connectiontype"]) ? ConnectionMode.Live : ConnectionMode.Test) : ConnectionMode.Test;
                                                     //Constructing the Request object    
                                                     objRequest.UserName = authoriseEntity.Attributes["mtccc_username"].ToString();
                                                     objRequest.Pwd = authoriseEntity.Attributes["mtccc_password"].ToString();

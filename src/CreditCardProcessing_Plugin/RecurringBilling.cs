@@ -5,9 +5,7 @@ using Microsoft.Xrm.Sdk.Query;
 using AuthorizeNet.Api.Contracts.V1;
 using net.authorize;
 using net.authorize.ARB;
-using net.authorize.util;
 using System.Net;
-using net.authorize.reporting;
 namespace CreditCardProcessing_Plugin
 {
     public class RecurringBilling : IPlugin

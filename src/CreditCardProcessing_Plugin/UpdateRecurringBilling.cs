@@ -5,7 +5,6 @@ using AuthorizeNet.Api.Controllers.Bases;
 using Newtonsoft.Json.Linq;
 using AuthorizeNet.Api.Contracts.V1;
 using AuthorizeNet.Api.Controllers;
-using AuthorizeNet.Api.Constants;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
