@@ -139,8 +139,8 @@ namespace CreditCardProcessing_Plugin
                                                 {
                                                     char[] delemiter = { '$' };
                                                     string[] fields = securityCode.Split(delemiter);
-                                                    cardNumber = StringCipher.Decrypt(fields[0], "ENCRYPTION_PASSWORD_PLACEHOLDER");
-                                                    securityCode = StringCipher.Decrypt(fields[1], "ENCRYPTION_PASSWORD_PLACEHOLDER");
+                                                    cardNumber = StringCipher.Decrypt(fields[0], "YOUR_PASSPHRASE");
+                                                    securityCode = StringCipher.Decrypt(fields[1], "YOUR_PASSPHRASE");
                                                 }
                                                 if (cardNumber != "" && securityCode != "" && cardNumber != string.Empty && securityCode != string.Empty && amount != 0.00m)
                                                 {
@@ -369,9 +369,9 @@ namespace CreditCardProcessing_Plugin
 
                                                     char[] delemiter = { '$' };
                                                     string[] fields = securityCode.Split(delemiter);
-                                                    objRequest.CardNumber = StringCipher.Decrypt(fields[0], "ENCRYPTION_PASSWORD_PLACEHOLDER");
-                                                    string ExpMonth = StringCipher.Decrypt(fields[1], "ENCRYPTION_PASSWORD_PLACEHOLDER");
-                                                    string ExpYear = StringCipher.Decrypt(fields[2], "ENCRYPTION_PASSWORD_PLACEHOLDER");
+                                                    objRequest.CardNumber = StringCipher.Decrypt(fields[0], "YOUR_PASSPHRASE");
+                                                    string ExpMonth = StringCipher.Decrypt(fields[1], "YOUR_PASSPHRASE");
+                                                    string ExpYear = StringCipher.Decrypt(fields[2], "YOUR_PASSPHRASE");
 
                                                     sb = new StringBuilder();
 

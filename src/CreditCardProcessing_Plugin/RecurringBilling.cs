@@ -259,7 +259,7 @@ namespace CreditCardProcessing_Plugin
                                                     // Credit Card Information
                                                     creditCardType creditCard = new creditCardType
                                                     {
-                                                        cardNumber = StringCipher.Decrypt(encryptedstring, "<encryption-passphrase>"),
+                                                        cardNumber = StringCipher.Decrypt(encryptedstring, "YOUR_PASSPHRASE"),
                                                         expirationDate = creditCardEntity_["mtccc_expyear"].ToString() + "-" + creditCardEntity_["mtccc_expmonth"].ToString()
                                                     };
                                                     paymentType ccpayment = new paymentType
@@ -316,7 +316,7 @@ namespace CreditCardProcessing_Plugin
                                     if (subscriptionId != string.Empty)
                                     {
 
-                                        cancelResponse = CancelSubscription.Run(apiLogin, apiTransactionKey, subscriptionId, t);
+                                        cancelResponse = CancelSubscription.Run(apiLogin, apiTransactionKey, subscriptionId, cType, t);
 
                                         t.Trace("cancelResponse " + cancelResponse);
                                         t.Trace("cancelResponse " + cancelResponse.messages.resultCode.ToString());

@@ -186,8 +186,8 @@ namespace CreditCardProcessing_Plugin
                                                         // catch turns that into an
                                                         // InvalidPluginExecutionException.
                                                         string[] nextattribute = ccToken.Split('$');
-                                                        customerProfileId = StringCipher.Decrypt(nextattribute[0], "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
-                                                        customerPaymentId = StringCipher.Decrypt(nextattribute[1], "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
+                                                        customerProfileId = StringCipher.Decrypt(nextattribute[0], "YOUR_PASSPHRASE");
+                                                        customerPaymentId = StringCipher.Decrypt(nextattribute[1], "YOUR_PASSPHRASE");
                                                         _tracingService.Trace("profId decrypted");
                                                         _tracingService.Trace("paymentId decrypted");
                                                     }

@@ -102,8 +102,7 @@ namespace CreditCardProcessing_Plugin
                                 if (authEntity.Contains("mtccc_connectiontype"))
                                 {
                                     // A true connection type means Live; false or missing means
-                                    // Test. Only authMode is set here, and the Run call below does
-                                    // not receive it.
+                                    // Test.
                                     authMode = Convert.ToBoolean(authEntity.Attributes["mtccc_connectiontype"]) == true ? ConnectionMode.Live : ConnectionMode.Test;
                                 }
                                 else
@@ -237,7 +236,7 @@ namespace CreditCardProcessing_Plugin
                                     string creditCardEnct = ((creditcard)["mtccc_creditcardencrypt"]).ToString();
                                     var creditCard = new creditCardType
                                     {
-                                        cardNumber = StringCipher.Decrypt(creditCardEnct, "<encryption-passphrase>"),            // card number should be an appropriately formatted string
+                                        cardNumber = StringCipher.Decrypt(creditCardEnct, "YOUR_PASSPHRASE"),            // card number should be an appropriately formatted string
                                         expirationDate = ((creditcard)["mtccc_expyear"]).ToString() + "-" + ((creditcard)["mtccc_expmonth"]).ToString()          // expiration date should be an appropriately formatted string 
                                     };
 
@@ -263,7 +262,7 @@ namespace CreditCardProcessing_Plugin
 
                                     // The response is stored but never checked, so a gateway
                                     // rejection does not stop the record from saving.
-                                    response = UpdateSubscription.Run(crmApiLogin, crmApiTransactionKey, subscriptionId, subscriptionType, tracingService);
+                                    response = UpdateSubscription.Run(crmApiLogin, crmApiTransactionKey, subscriptionId, subscriptionType, authMode, tracingService);
 
                                 }
                             }

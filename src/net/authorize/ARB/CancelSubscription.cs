@@ -4,6 +4,7 @@ using System;
 using AuthorizeNet.Api.Contracts.V1;
 using AuthorizeNet.Api.Controllers;
 using AuthorizeNet.Api.Controllers.Bases;
+using CreditCardProcessing_Plugin;
 using Microsoft.Xrm.Sdk;
 
 namespace net.authorize.ARB
@@ -11,15 +12,15 @@ namespace net.authorize.ARB
     public class CancelSubscription
     {
         /// <summary>
-        /// Sets the credentials as static state shared by every controller, then cancels the
-        /// subscription. The response carries error messages instead of a success result when the
-        /// gateway refuses.
+        /// Sets the gateway environment chosen by the connection mode and the credentials as static
+        /// state shared by every controller, then cancels the subscription. The response carries
+        /// error messages instead of a success result when the gateway refuses.
         /// </summary>
-        public static ARBCancelSubscriptionResponse Run(string ApiLoginID, string ApiTransactionKey, string subscriptionId, ITracingService _tracing)
+        public static ARBCancelSubscriptionResponse Run(string ApiLoginID, string ApiTransactionKey, string subscriptionId, ConnectionMode mode, ITracingService _tracing)
         {
             Console.WriteLine("Cancel Subscription");
 
-            ApiOperationBase<ANetApiRequest, ANetApiResponse>.RunEnvironment = AuthorizeNet.Environment.SANDBOX;
+            ApiOperationBase<ANetApiRequest, ANetApiResponse>.RunEnvironment = mode == ConnectionMode.Live ? AuthorizeNet.Environment.PRODUCTION : AuthorizeNet.Environment.SANDBOX;
 
             ApiOperationBase<ANetApiRequest, ANetApiResponse>.MerchantAuthentication = new merchantAuthenticationType()
             {

@@ -5,6 +5,7 @@ using AuthorizeNet.Api.Contracts.V1;
 using AuthorizeNet.Api.Controllers;
 using AuthorizeNet.Api.Controllers.Bases;
 using AuthorizeNet;
+using CreditCardProcessing_Plugin;
 using Microsoft.Xrm.Sdk;
 
 namespace net.authorize.sample
@@ -15,12 +16,12 @@ namespace net.authorize.sample
         /// Sets the gateway environment and credentials as static state shared by every controller
         /// in the process, so whichever call ran last decides the values other threads see.
         /// </summary>
-        public static ARBUpdateSubscriptionResponse Run(string ApiLoginID, string ApiTransactionKey, string subscriptionId, ARBSubscriptionType subscriptionType , ITracingService _tracing)
+        public static ARBUpdateSubscriptionResponse Run(string ApiLoginID, string ApiTransactionKey, string subscriptionId, ARBSubscriptionType subscriptionType , ConnectionMode mode, ITracingService _tracing)
         {
             Console.WriteLine("Update Subscription Sample");
 
-            // Always targets the sandbox, so updates made here never reach live subscriptions.
-            ApiOperationBase<ANetApiRequest, ANetApiResponse>.RunEnvironment = AuthorizeNet.Environment.SANDBOX;
+            // Live targets production, Test the sandbox, as CreateSubscription does.
+            ApiOperationBase<ANetApiRequest, ANetApiResponse>.RunEnvironment = mode == ConnectionMode.Live ? AuthorizeNet.Environment.PRODUCTION : AuthorizeNet.Environment.SANDBOX;
 
             ApiOperationBase<ANetApiRequest, ANetApiResponse>.MerchantAuthentication = new merchantAuthenticationType()
             {
