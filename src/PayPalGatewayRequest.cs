@@ -230,6 +230,8 @@ public class PayPalGatewayRequest
                 requestList.Add("EMAIL", Email);
                 requestList.Add("AUTHORIZATIONID", AuthorizationId);
                 requestList.Add("COMPLETETYPE", TrComplete);
+                requestList.Add("TRANSACTIONID", TransactionID);
+                requestList.Add("REFUNDTYPE", RefundType);
 
                 foreach (KeyValuePair<string, string> paypalItem in requestList)
                 {
