@@ -57,6 +57,7 @@ namespace Tests
         [Fact]
         public void PlugInsRunDeeperThanTheirLimitDoNothing()
         {
+            // Without a licence each would refuse, so none throwing means each returned first.
             var org = new Org(licensed: false);
 
             org.Run(new AuthorizationDefault(), "Create", "mtccc_authorization", Guid.NewGuid(), depth: 2);

@@ -110,7 +110,7 @@ namespace Crm
         }
 
         /// <summary>A value as CRM compares it in a condition.</summary>
-        public static string Comparable(object value)
+        private static string Comparable(object value)
         {
             if (value is OptionSetValue) return ((OptionSetValue)value).Value.ToString(CultureInfo.InvariantCulture);
             if (value is Money) return ((Money)value).Value.ToString(CultureInfo.InvariantCulture);
