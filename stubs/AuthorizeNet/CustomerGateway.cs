@@ -155,7 +155,7 @@ namespace AuthorizeNet
 
         public IGatewayResponse Refund(string profileID, string paymentProfileID, string transactionID, decimal amount)
         {
-            StoredCard card = FindCard(profileID, paymentProfileID);
+            FindCard(profileID, paymentProfileID);
             StoredTransaction original;
             string declined = null;
             if (!_account.Transactions.TryGetValue(transactionID ?? "", out original) || original.ProfileId != profileID || original.PaymentProfileId != paymentProfileID || original.Status != "capturedPendingSettlement")
@@ -174,7 +174,7 @@ namespace AuthorizeNet
             {
                 original.Refunded += amount;
             }
-            return Record(card, profileID, paymentProfileID, amount, declined, "refundPendingSettlement");
+            return Record(profileID, paymentProfileID, amount, declined, "refundPendingSettlement");
         }
 
         public string GetTransactionDetail(string transactionID)
@@ -203,10 +203,10 @@ namespace AuthorizeNet
             {
                 declined = "The credit card has expired.";
             }
-            return Record(card, order.CustomerProfileID, order.PaymentProfileID, order.Amount, declined, status);
+            return Record(order.CustomerProfileID, order.PaymentProfileID, order.Amount, declined, status);
         }
 
-        private IGatewayResponse Record(StoredCard card, string profileID, string paymentProfileID, decimal amount, string declined, string status)
+        private IGatewayResponse Record(string profileID, string paymentProfileID, decimal amount, string declined, string status)
         {
             string id = Gateway.NewId();
             _account.Transactions.Add(id, new StoredTransaction { ProfileId = profileID, PaymentProfileId = paymentProfileID, Amount = amount, Status = declined == null ? status : "declined" });
