@@ -33,7 +33,7 @@ namespace Tests
             string[] token = org.Text("mtccc_creditcard", card, "mtccc_encryptedtoken").Split('$');
             Assert.Equal(2, token.Length);
             Assert.NotEqual(StringCipher.Decrypt(token[0], Passphrase), StringCipher.Decrypt(token[1], Passphrase));
-            Assert.Equal("4111-1111-1111-1111", StringCipher.Decrypt(org.Text("mtccc_creditcard", card, "mtccc_creditcardencrypt"), Passphrase));
+            Assert.Equal("4111111111111111", StringCipher.Decrypt(org.Text("mtccc_creditcard", card, "mtccc_creditcardencrypt"), Passphrase));
             Assert.Equal("XXXX1111", org.Text("mtccc_creditcard", card, "mtccc_name"));
             Assert.Equal("Ada Card saved with Authorize.Net successfully", org.Text("mtccc_creditcard", card, "mtccc_creditcardstatus"));
         }
@@ -116,7 +116,7 @@ namespace Tests
         public void J8_SubscriptionIsCreatedAndItsIdStored()
         {
             var org = new Org();
-            Guid billing = org.Subscribe(org.SaveCard(org.AuthorizeNetGateway(), "4111111111111111"));
+            Guid billing = org.Subscribe(org.SaveCard(org.AuthorizeNetGateway(), "4111 1111 1111 1111"));
 
             Assert.False(String.IsNullOrEmpty(org.Text("mtccc_recurringbilling", billing, "mtccc_subcriptionid")));
             Assert.Equal("Monthly", org.Text("mtccc_recurringbilling", billing, "mtccc_name"));

@@ -111,13 +111,13 @@ namespace CreditCardProcessing_Plugin
                                         {
                                             StringBuilder sb = new StringBuilder();
                                             cardNumber = entity.Attributes["mtccc_name"].ToString().Trim();
+                                            cardNumber = System.Text.RegularExpressions.Regex.Replace(cardNumber, "[ -/._#]", "");
 
                                             String enstr = StringCipher.Encrypt(cardNumber, "YOUR_PASSPHRASE");
                                             entity.Attributes.Remove("mtccc_creditcardencrypt");
                                             entity.Attributes.Add("mtccc_creditcardencrypt", enstr);
 
 
-                                            cardNumber = System.Text.RegularExpressions.Regex.Replace(cardNumber, "[ -/._#]", "");
                                             encryptedToken = cardNumber.Remove(0, cardNumber.Length - 4);
                                             sb.Append(accountName);
                                             sb.Append(encryptedToken);
