@@ -14,7 +14,8 @@ internal class PaypalGatewayResponse
         public PaypalGatewayResponse(String post_response)
         {
                 Dictionary<string, string> params_dictionary = new Dictionary<string, string>();
-                // A pair without '=' or a repeated key throws, and values stay percent-encoded.
+                // A pair without '=' or a repeated key throws, and values other than the message stay
+                // percent-encoded.
                 string[] response_params = post_response.Split('&');
                 foreach (var param in response_params)
                 {
@@ -38,7 +39,7 @@ internal class PaypalGatewayResponse
                         _ack = params_dictionary["ACK"].ToString();
                         _transId = params_dictionary["TRANSACTIONID"].ToString();
                         _transDate = params_dictionary["TIMESTAMP"].Replace(@"%2d", @"/").Replace(@"%3a", ":");//substitute / for %2d
-                        _transMessage = params_dictionary["L_LONGMESSAGE0"].ToString();
+                        _transMessage = Uri.UnescapeDataString(params_dictionary["L_LONGMESSAGE0"].ToString());
                 }
         }
 

@@ -112,7 +112,7 @@ namespace Tests
             var org = new Org();
             Guid charge = org.Charge(org.SaveCard(org.PayPalGateway(), "4111111111111112"), 25.50m);
 
-            Assert.Contains("valid%20credit%20card%20number", org.Text("mtccc_creditcardtransaction", charge, "mtccc_transactionresult"));
+            Assert.Contains("valid credit card number", org.Text("mtccc_creditcardtransaction", charge, "mtccc_transactionresult"));
             Assert.Equal("", org.Text("mtccc_creditcardtransaction", charge, "mtccc_transactionid"));
         }
 
