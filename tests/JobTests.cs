@@ -145,8 +145,19 @@ namespace Tests
             Assert.Contains("ARBUpdateSubscriptionResponse: Ok", org.Trace);
 
             org.Run(new RecurringBilling(), "Update", "mtccc_recurringbilling", billing);
+            var refusal = Assert.Throws<InvalidPluginExecutionException>(() => org.Run(new UpdateRecurringBilling(), "Update", "mtccc_recurringbilling", billing));
+            Assert.Equal("Subscriptions that are canceled cannot be updated.", refusal.Message);
+        }
+
+        [Fact]
+        public void J10_BillingWithNoCardIsSavedWithoutAGatewayCall()
+        {
+            var org = new Org();
+            Guid billing = org.Create("mtccc_recurringbilling", "mtccc_subcriptionname", "Monthly");
+
             org.Run(new UpdateRecurringBilling(), "Update", "mtccc_recurringbilling", billing);
-            Assert.Contains("ARBUpdateSubscriptionResponse: Error E00037", org.Trace);
+
+            Assert.DoesNotContain("ARBUpdateSubscription", org.Trace);
         }
 
         [Fact]

@@ -64,8 +64,8 @@ namespace CreditCardProcessing_Plugin
                     "mtccc_bill_to_city", "mtccc_bill_to_stateorprovince", "mtccc_bill_to_zipcode", "mtccc_bill_to_country", "statecode", "statuscode","mtccc_totaloccurrences"));
                 tracingService.Trace("recurring billing entity" + recurringBillingEntity);
 
-                // Guid.Empty stands for "no card linked". Retrieve is still called with it below
-                // and will fail, so a billing record with no card cannot be saved.
+                // Guid.Empty stands for "no card linked". The card is then not retrieved, and
+                // nothing is sent.
                 recBillEntCreaditCardId = recurringBillingEntity.Contains("mtccc_creditcarddetails") && recurringBillingEntity.GetAttributeValue<EntityReference>("mtccc_creditcarddetails") != null ? recurringBillingEntity.GetAttributeValue<EntityReference>("mtccc_creditcarddetails").Id : Guid.Empty;
                 tracingService.Trace("recBillEntCreaditCardId" + recBillEntCreaditCardId);
                 // Empty ownerid becomes Guid.Empty. That can match the exception-user test below
@@ -74,7 +74,7 @@ namespace CreditCardProcessing_Plugin
                 tracingService.Trace("Ownerid" + recBillEntOwnerId);
 
                 //Get CreditCard
-                Entity creditcard = service.Retrieve("mtccc_creditcard", recBillEntCreaditCardId, new ColumnSet("mtccc_paymentgateway", "mtccc_encryptedtoken", "mtccc_name",
+                Entity creditcard = recBillEntCreaditCardId == Guid.Empty ? null : service.Retrieve("mtccc_creditcard", recBillEntCreaditCardId, new ColumnSet("mtccc_paymentgateway", "mtccc_encryptedtoken", "mtccc_name",
                     "mtccc_type", "mtccc_address1_line1", "mtccc_address1_line2", "mtccc_address1_line3", "mtccc_bill_to_city", "mtccc_billtostate",
                     "mtccc_bill_to_country", "mtccc_bill_to_zip", "mtccc_billtofirstname", "mtccc_lastname", "mtccc_bill_to_email", "mtccc_cardcode",
                     "mtccc_expmonth", "mtccc_expyear", "mtccc_creditcardencrypt", "mtccc_account","mtccc_contact"));
@@ -137,9 +137,8 @@ namespace CreditCardProcessing_Plugin
                                 if (context.MessageName.ToLower() == "update")
                                 {
                                     tracingService.Trace("Update");
-                                    // Throws NullReferenceException when the payment amount is
-                                    // empty, because GetAttributeValue<Money> returns null.
-                                    paymentAmount = (recurringBillingEntity.GetAttributeValue<Money>("mtccc_paymentamount")).Value;
+                                    // An empty payment amount stays 0, which the gateway refuses.
+                                    paymentAmount = recurringBillingEntity.Contains("mtccc_paymentamount") ? (recurringBillingEntity.GetAttributeValue<Money>("mtccc_paymentamount")).Value : paymentAmount;
                                    
                                     var interval = new paymentScheduleTypeInterval();
                                     // Convert.ToInt16 throws OverflowException when the value is
@@ -260,9 +259,13 @@ namespace CreditCardProcessing_Plugin
                                     // calling Run.
                                     var subscriptionId = recurringBillingEntity.Attributes.Contains("mtccc_subcriptionid") ? recurringBillingEntity.GetAttributeValue<string>("mtccc_subcriptionid").ToString() : string.Empty;
 
-                                    // The response is stored but never checked, so a gateway
-                                    // rejection does not stop the record from saving.
+                                    // A gateway rejection stops the record from saving, with the
+                                    // gateway's message.
                                     response = UpdateSubscription.Run(crmApiLogin, crmApiTransactionKey, subscriptionId, subscriptionType, authMode, tracingService);
+                                    if (response == null || response.messages.resultCode.ToString() != "Ok")
+                                    {
+                                        throw new InvalidPluginExecutionException(response == null ? "Subscription not updated" : response.messages.message[0].text);
+                                    }
 
                                 }
                             }
