@@ -36,6 +36,9 @@ namespace Tests
             Assert.Equal("4111111111111111", StringCipher.Decrypt(org.Text("mtccc_creditcard", card, "mtccc_creditcardencrypt"), Passphrase));
             Assert.Equal("XXXX1111", org.Text("mtccc_creditcard", card, "mtccc_name"));
             Assert.Equal("Ada Card saved with Authorize.Net successfully", org.Text("mtccc_creditcard", card, "mtccc_creditcardstatus"));
+
+            Guid unnamed = org.SaveCard(org.AuthorizeNetGateway(), "4111111111111111", firstName: null);
+            Assert.True(org.Get("mtccc_creditcard", unnamed).Contains("mtccc_encryptedtoken"));
         }
 
         [Fact]
@@ -47,6 +50,12 @@ namespace Tests
             string[] token = org.Text("mtccc_creditcard", card, "mtccc_encryptedtoken").Split('$');
             Assert.Equal(new[] { "4111111111111111", "12", "2030" }, Array.ConvertAll(token, part => StringCipher.Decrypt(part, Passphrase)));
             Assert.Equal("XXXX1111", org.Text("mtccc_creditcard", card, "mtccc_name"));
+
+            // A Thai server reads dates day first, in Buddhist years.
+            Guid savedInThailand = Org.InCulture("th-TH", () => org.SaveCard(org.PayPalGateway(), "4111111111111111"));
+            Assert.True(org.Get("mtccc_creditcard", savedInThailand).Contains("mtccc_encryptedtoken"));
+            Guid unnamed = org.SaveCard(org.PayPalGateway(), "4111111111111111", firstName: null);
+            Assert.True(org.Get("mtccc_creditcard", unnamed).Contains("mtccc_encryptedtoken"));
         }
 
         [Fact]

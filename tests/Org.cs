@@ -1,7 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using CreditCardProcessing_Plugin;
 using Crm;
 using Microsoft.Xrm.Sdk;
@@ -98,10 +100,25 @@ namespace Tests
             return Create("mtccc_authorization", "mtccc_paymentgateway", new OptionSetValue(621260001), "mtccc_username", _login, "mtccc_password", "pwd", "mtccc_signature", "sig");
         }
 
-        public Guid SaveCard(Guid gateway, string number, int year = 2030)
+        /// <summary>Runs the steps as a server whose culture is the one named.</summary>
+        public static T InCulture<T>(string name, Func<T> steps)
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(name);
+            try
+            {
+                return steps();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        public Guid SaveCard(Guid gateway, string number, int year = 2030, string firstName = "Ada")
         {
             Guid card = Create("mtccc_creditcard", "mtccc_paymentgateway", new EntityReference("mtccc_authorization", gateway), "mtccc_name", number,
-                "mtccc_expmonth", 12, "mtccc_expyear", year, "mtccc_cardcode", "123", "mtccc_billtofirstname", "Ada", "mtccc_lastname", "Lovelace");
+                "mtccc_expmonth", 12, "mtccc_expyear", year, "mtccc_cardcode", "123", "mtccc_billtofirstname", firstName, "mtccc_lastname", "Lovelace");
             Run(new CreditCardValidate(), "Create", "mtccc_creditcard", card);
             return card;
         }

@@ -52,7 +52,7 @@ namespace CreditCardProcessing_Plugin
                                     {
                                         throw new InvalidPluginExecutionException("Unauthorized access");
                                     }
-                                    if (((OptionSetValue)entity_Gateway.Attributes["mtccc_paymentgateway"]).Value == 621260000)
+                                    if (entity_Gateway.Contains("mtccc_paymentgateway") && ((OptionSetValue)entity_Gateway.Attributes["mtccc_paymentgateway"]).Value == 621260000)
                                     {
                                         if (!entity_Gateway.Contains("mtccc_apilogin") || !entity_Gateway.Contains("mtccc_apitransactionkey"))
                                         {
@@ -228,7 +228,7 @@ namespace CreditCardProcessing_Plugin
                                                     entity.Attributes.Add("mtccc_name", cusUpdate.PaymentProfiles[0].CardNumber.ToString());
                                                 }
                                                 sb = new System.Text.StringBuilder();
-                                                sb.Append(entity.Attributes["mtccc_billtofirstname"].ToString());
+                                                sb.Append(entity.GetAttributeValue<string>("mtccc_billtofirstname"));
                                                 sb.Append(" Card saved with Authorize.Net successfully");
                                                 if (entity.Contains("mtccc_creditcardstatus"))
                                                 {
@@ -297,7 +297,7 @@ namespace CreditCardProcessing_Plugin
                                                     entity.Attributes.Add("mtccc_encryptedtoken", website.Trim());
                                                 }
                                                 sb = new System.Text.StringBuilder();
-                                                sb.Append(entity.Attributes["mtccc_billtofirstname"].ToString());
+                                                sb.Append(entity.GetAttributeValue<string>("mtccc_billtofirstname"));
                                                 sb.Append(" Card saved with PayPal successfull");
                                                 if (entity.Contains("mtccc_creditcardstatus"))
                                                 {
@@ -312,7 +312,7 @@ namespace CreditCardProcessing_Plugin
                                                 sb.Append(month.ToString());
                                                 sb.Append("-1-");
                                                 sb.Append(year.ToString());
-                                                DateTime niomber = DateTime.Parse(sb.ToString());
+                                                DateTime niomber = DateTime.Parse(sb.ToString(), System.Globalization.CultureInfo.InvariantCulture);
                                                 var startingDate = new DateTime(niomber.Year, niomber.Month, 1);
                                                 startingDate = startingDate.AddMonths(1);
                                                 var lastDate = startingDate.AddDays(-1);
