@@ -95,6 +95,10 @@ namespace Tests
             Assert.Equal("This transaction has been approved with Paypal.", record.GetAttributeValue<string>("mtccc_transactionresult"));
             Assert.True(record.Contains("mtccc_transactiondate"));
             Assert.Equal("Ada XXXX1111", record.GetAttributeValue<string>("mtccc_name"));
+
+            // A German server writes 25,50; PayPal takes only 25.50.
+            Guid chargedInGermany = Org.InCulture("de-DE", () => org.Charge(org.SaveCard(org.PayPalGateway(), "4111111111111111"), 25.50m));
+            Assert.Equal("This transaction has been approved with Paypal.", org.Text("mtccc_creditcardtransaction", chargedInGermany, "mtccc_transactionresult"));
         }
 
         [Fact]

@@ -157,6 +157,7 @@ namespace CreditCardProcessing_Plugin
                                                             {
                                                                 throw new InvalidPluginExecutionException("Credit card doesn't exist kindly add it again.");
                                                             }
+                                                            throw;
                                                         }
 
                                                         if (customer == null || customer.ProfileID == null)
@@ -341,9 +342,9 @@ namespace CreditCardProcessing_Plugin
                                                     objRequest.Version = "3.2";
                                                     objRequest.Method = "DoDirectPayment";
                                                     objRequest.Action = "Authorization";
-                                                    amount = Convert.ToDecimal(((Money)transactionEntity.Attributes["mtccc_amount"]).Value);
-                                                    string amt = amount.ToString();
-                                                    objRequest.Amount = amt.Remove(amt.Length - 2, 2);
+                                                    amount = transactionEntity.Contains("mtccc_amount") ? Convert.ToDecimal(((Money)transactionEntity.Attributes["mtccc_amount"]).Value) : 0.00m;
+                                                    string amt = amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+                                                    objRequest.Amount = amt;
                                                     if (creditCardEntity.Contains("mtccc_type"))
                                                     {
                                                         string cardType = "";

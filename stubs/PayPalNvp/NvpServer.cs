@@ -1,6 +1,7 @@
 // Stand-in for PayPal's NVP API server, listening on 127.0.0.1 only: DoDirectPayment and
-// RefundTransaction with the real checks (credentials present, amount, Luhn, expiry, refunds only
-// of payments it approved and has not refunded), answered in the NVP pairs PayPal sends back.
+// RefundTransaction with the real checks (credentials present, amount and its format, Luhn,
+// expiry, refunds only of payments it approved and has not refunded), answered in the NVP pairs
+// PayPal sends back.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -8,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace PayPalNvp
@@ -92,6 +94,11 @@ namespace PayPalNvp
                 if (field("METHOD") == "DoDirectPayment")
                 {
                     decimal amount;
+                    // PayPal takes AMT with two decimal places after a period, and commas only between thousands.
+                    if (!Regex.IsMatch(field("AMT"), @"^(\d+|\d{1,3}(,\d{3})+)\.\d\d$"))
+                    {
+                        return Failure("This transaction cannot be processed. The amount must have two decimal places after a period.");
+                    }
                     if (!Decimal.TryParse(field("AMT"), NumberStyles.Number, CultureInfo.InvariantCulture, out amount) || amount <= 0)
                     {
                         return Failure("This transaction cannot be processed. The amount to be charged is zero.");
