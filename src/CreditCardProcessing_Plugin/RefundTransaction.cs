@@ -205,10 +205,14 @@ namespace CreditCardProcessing_Plugin
                                                         transactionId != "" && authorizationId != string.Empty && authorizationId != "")
                                                     {
                                                         var response = gateway.Refund(customerProfileId, customerPaymentId, transactionId, amountTopUp);
-                                                        // Only response code "1" counts as success. Any
-                                                        // other code throws before the name is saved or
-                                                        // either record is deactivated.
-                                                        if (response == null || response.ResponseCode != "1")
+                                                        // Only response code "1" counts as success. No
+                                                        // response, or any other code, throws before the
+                                                        // name is saved or either record is deactivated.
+                                                        if (response == null)
+                                                        {
+                                                            throw new InvalidPluginExecutionException("request null");
+                                                        }
+                                                        if (response.ResponseCode != "1")
                                                         {
                                                             _tracingService.Trace("ResponseCode :" + response.ResponseCode);
                                                             _tracingService.Trace("TransactionID :" + response.TransactionID);
