@@ -113,7 +113,7 @@ namespace CreditCardProcessing_Plugin
 
                                                 if (transactionEntity.Contains("mtccc_amount"))
                                                 {
-                                                    amount = Convert.ToDecimal(((Money)transactionEntity.Attributes["mtccc_amount"]).Value);
+                                                    amount = ((Money)transactionEntity.Attributes["mtccc_amount"]).Value;
                                                 }
 
                                                 if (transactionEntity.Contains("mtccc_order"))
@@ -173,17 +173,17 @@ namespace CreditCardProcessing_Plugin
                                                         //create a new AIM Authorization response;
 
 
-                                                        if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_capture"))
+                                                        if (transactionEntity.Attributes.Contains("mtccc_capture"))
                                                         {
-                                                            capture = ((OptionSetValue)((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_capture"]).Value.ToString();
+                                                            capture = ((OptionSetValue)transactionEntity.Attributes["mtccc_capture"]).Value.ToString();
                                                         }
-                                                        if (((DataCollection<string, object>)creditCardEntity.Attributes).Contains("mtccc_cardcode"))
+                                                        if (creditCardEntity.Attributes.Contains("mtccc_cardcode"))
                                                         {
-                                                            financialInstitution = ((DataCollection<string, object>)creditCardEntity.Attributes)["mtccc_cardcode"].ToString();
+                                                            financialInstitution = creditCardEntity.Attributes["mtccc_cardcode"].ToString();
                                                         }
-                                                        if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_authorizationid"))
+                                                        if (transactionEntity.Attributes.Contains("mtccc_authorizationid"))
                                                         {
-                                                            authorizationIDNumber = ((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_authorizationid"].ToString();
+                                                            authorizationIDNumber = transactionEntity.Attributes["mtccc_authorizationid"].ToString();
                                                         }
 
                                                         if (capture == "1")
@@ -198,21 +198,21 @@ namespace CreditCardProcessing_Plugin
                                                         transactionID = response.TransactionID;
                                                         if (response.Message != "This transaction has been approved.")
                                                         {
-                                                            if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_transactionid"))
+                                                            if (transactionEntity.Attributes.Contains("mtccc_transactionid"))
                                                             {
-                                                                ((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_transactionid"] = response.TransactionID;
+                                                                transactionEntity.Attributes["mtccc_transactionid"] = response.TransactionID;
                                                             }
                                                             else
                                                             {
-                                                                ((DataCollection<string, object>)transactionEntity.Attributes).Add("mtccc_transactionid", response.TransactionID);
+                                                                transactionEntity.Attributes.Add("mtccc_transactionid", response.TransactionID);
                                                             }
-                                                            if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_transactionresult"))
+                                                            if (transactionEntity.Attributes.Contains("mtccc_transactionresult"))
                                                             {
-                                                                ((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_transactionresult"] = response.Message;
+                                                                transactionEntity.Attributes["mtccc_transactionresult"] = response.Message;
                                                             }
                                                             else
                                                             {
-                                                                ((DataCollection<string, object>)transactionEntity.Attributes).Add("mtccc_transactionresult", response.Message);
+                                                                transactionEntity.Attributes.Add("mtccc_transactionresult", response.Message);
                                                             }
                                                             if (response.Message.ToLower() == "The credit card number is invalid.".ToLower())
                                                             {
@@ -221,58 +221,58 @@ namespace CreditCardProcessing_Plugin
                                                         }
                                                         else
                                                         {
-                                                            if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_transactionid"))
+                                                            if (transactionEntity.Attributes.Contains("mtccc_transactionid"))
                                                             {
-                                                                ((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_transactionid"] = response.TransactionID;
+                                                                transactionEntity.Attributes["mtccc_transactionid"] = response.TransactionID;
                                                             }
                                                             else
                                                             {
-                                                                ((DataCollection<string, object>)transactionEntity.Attributes).Add("mtccc_transactionid", response.TransactionID);
+                                                                transactionEntity.Attributes.Add("mtccc_transactionid", response.TransactionID);
                                                             }
 
-                                                            if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_transactionresult"))
+                                                            if (transactionEntity.Attributes.Contains("mtccc_transactionresult"))
                                                             {
-                                                                ((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_transactionresult"] = response.Message;
+                                                                transactionEntity.Attributes["mtccc_transactionresult"] = response.Message;
                                                             }
                                                             else
                                                             {
-                                                                ((DataCollection<string, object>)transactionEntity.Attributes).Add("mtccc_transactionresult", response.Message);
+                                                                transactionEntity.Attributes.Add("mtccc_transactionresult", response.Message);
                                                             }
 
-                                                            if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_transactiondate"))
+                                                            if (transactionEntity.Attributes.Contains("mtccc_transactiondate"))
                                                             {
-                                                                ((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_transactiondate"] = DateTime.Now;
+                                                                transactionEntity.Attributes["mtccc_transactiondate"] = DateTime.Now;
                                                             }
                                                             else
                                                             {
-                                                                ((DataCollection<string, object>)transactionEntity.Attributes).Add("mtccc_transactiondate", DateTime.Now);
+                                                                transactionEntity.Attributes.Add("mtccc_transactiondate", DateTime.Now);
                                                             }
-                                                            if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_authorizationid"))
+                                                            if (transactionEntity.Attributes.Contains("mtccc_authorizationid"))
                                                             {
-                                                                ((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_authorizationid"] = response.AuthorizationCode;
+                                                                transactionEntity.Attributes["mtccc_authorizationid"] = response.AuthorizationCode;
                                                             }
                                                             else
                                                             {
-                                                                ((DataCollection<string, object>)transactionEntity.Attributes).Add("mtccc_authorizationid", response.AuthorizationCode);
+                                                                transactionEntity.Attributes.Add("mtccc_authorizationid", response.AuthorizationCode);
                                                             }
 
                                                             string transactionName = string.Empty;
-                                                            if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_regarding"))
+                                                            if (transactionEntity.Attributes.Contains("mtccc_regarding"))
                                                             {
                                                                 transactionName = transactionEntity.GetAttributeValue<EntityReference>("mtccc_regarding").Name;
                                                             }
 
                                                             StringBuilder transactionNameConstructor = new StringBuilder();
                                                             transactionNameConstructor.Append(transactionName);
-                                                            transactionNameConstructor.Append(((DataCollection<string, object>)creditCardEntity.Attributes)["mtccc_name"].ToString());
+                                                            transactionNameConstructor.Append(creditCardEntity.Attributes["mtccc_name"].ToString());
 
                                                             string tranName = transactionNameConstructor.ToString();
 
                                                             if (tranName != string.Empty)
                                                             {
-                                                                if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_name"))
+                                                                if (transactionEntity.Attributes.Contains("mtccc_name"))
                                                                 {
-                                                                    ((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_name"] = tranName;
+                                                                    transactionEntity.Attributes["mtccc_name"] = tranName;
                                                                 }
                                                             }
                                                         }
@@ -287,7 +287,7 @@ namespace CreditCardProcessing_Plugin
                                                             {
                                                                 authenticationIndicator = "Authorized/Pending Capture";
                                                             }
-                                                            ((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_authorizetransactionstatus"] = authenticationIndicator;
+                                                            transactionEntity.Attributes["mtccc_authorizetransactionstatus"] = authenticationIndicator;
                                                         }
                                                         else
                                                         {
@@ -300,7 +300,7 @@ namespace CreditCardProcessing_Plugin
                                                             {
                                                                 authenticationIndicator = "Authorized/Pending Capture";
                                                             }
-                                                            ((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_authorizetransactionstatus"] = authenticationIndicator;
+                                                            transactionEntity.Attributes["mtccc_authorizetransactionstatus"] = authenticationIndicator;
                                                         }
                                                     }
                                                     catch (InvalidPluginExecutionException ex)
@@ -334,7 +334,7 @@ namespace CreditCardProcessing_Plugin
                                                     //Fill the Constructor    
                                                     PayPalGatewayRequest objRequest = new PayPalGatewayRequest();
                                                     //Constructing the request Type    
-                                                    ((PayPalGatewayRequest)objRequest).ServerType = authoriseEntity.Contains("mtccc_connectiontype") ? (Convert.ToBoolean(authoriseEntity.Attributes["mtccc_connectiontype"]) ? ConnectionMode.Live : ConnectionMode.Test) : ConnectionMode.Test;
+                                                    objRequest.ServerType = authoriseEntity.Contains("mtccc_connectiontype") ? (Convert.ToBoolean(authoriseEntity.Attributes["mtccc_connectiontype"]) ? ConnectionMode.Live : ConnectionMode.Test) : ConnectionMode.Test;
                                                     //Constructing the Request object    
                                                     objRequest.UserName = authoriseEntity.Attributes["mtccc_username"].ToString();
                                                     objRequest.Pwd = authoriseEntity.Attributes["mtccc_password"].ToString();
@@ -342,7 +342,7 @@ namespace CreditCardProcessing_Plugin
                                                     objRequest.Version = "3.2";
                                                     objRequest.Method = "DoDirectPayment";
                                                     objRequest.Action = "Authorization";
-                                                    amount = transactionEntity.Contains("mtccc_amount") ? Convert.ToDecimal(((Money)transactionEntity.Attributes["mtccc_amount"]).Value) : 0.00m;
+                                                    amount = transactionEntity.Contains("mtccc_amount") ? ((Money)transactionEntity.Attributes["mtccc_amount"]).Value : 0.00m;
                                                     string amt = amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
                                                     objRequest.Amount = amt;
                                                     if (creditCardEntity.Contains("mtccc_type"))
@@ -433,7 +433,7 @@ namespace CreditCardProcessing_Plugin
                                                         {
                                                             throw new InvalidPluginExecutionException("Amount must not be zero");
                                                         }
-                                                        else if (paypalGateWay.ProcessRequest((PayPalGatewayRequest)objRequest))
+                                                        else if (paypalGateWay.ProcessRequest(objRequest))
                                                         {
                                                             PaypalGatewayResponse response1 = paypalGateWay.Response;
 
@@ -441,84 +441,84 @@ namespace CreditCardProcessing_Plugin
                                                             {
                                                                 if (response1.ACK == "Success" || response1.ACK == "Success with Warning")
                                                                 {
-                                                                    if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_transactionid"))
+                                                                    if (transactionEntity.Attributes.Contains("mtccc_transactionid"))
                                                                     {
-                                                                        ((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_transactionid"] = response1.TransactionID.ToString();
+                                                                        transactionEntity.Attributes["mtccc_transactionid"] = response1.TransactionID.ToString();
                                                                     }
                                                                     else
                                                                     {
-                                                                        ((DataCollection<string, object>)transactionEntity.Attributes).Add("mtccc_transactionid", response1.TransactionID.ToString());
+                                                                        transactionEntity.Attributes.Add("mtccc_transactionid", response1.TransactionID.ToString());
                                                                     }
 
-                                                                    if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_transactionresult"))
+                                                                    if (transactionEntity.Attributes.Contains("mtccc_transactionresult"))
                                                                     {
-                                                                        ((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_transactionresult"] = response1.Message.ToString();
+                                                                        transactionEntity.Attributes["mtccc_transactionresult"] = response1.Message.ToString();
                                                                     }
                                                                     else
                                                                     {
-                                                                        ((DataCollection<string, object>)transactionEntity.Attributes).Add("mtccc_transactionresult", response1.Message.ToString());
+                                                                        transactionEntity.Attributes.Add("mtccc_transactionresult", response1.Message.ToString());
                                                                     }
 
 
                                                                     DateTime TransactionDateTime = Convert.ToDateTime(response1.TransactionDate.ToString());
-                                                                    if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_transactiondate"))
+                                                                    if (transactionEntity.Attributes.Contains("mtccc_transactiondate"))
                                                                     {
-                                                                        ((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_transactiondate"] = TransactionDateTime;
+                                                                        transactionEntity.Attributes["mtccc_transactiondate"] = TransactionDateTime;
                                                                     }
                                                                     else
                                                                     {
-                                                                        ((DataCollection<string, object>)transactionEntity.Attributes).Add("mtccc_transactiondate", TransactionDateTime);
+                                                                        transactionEntity.Attributes.Add("mtccc_transactiondate", TransactionDateTime);
                                                                     }
 
                                                                     string regardingName = string.Empty;
-                                                                    if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_regarding"))
+                                                                    if (transactionEntity.Attributes.Contains("mtccc_regarding"))
                                                                     {
                                                                         regardingName = transactionEntity.GetAttributeValue<EntityReference>("mtccc_regarding").Name;
                                                                     }
-                                                                    else if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_regardingaccount"))
+                                                                    else if (transactionEntity.Attributes.Contains("mtccc_regardingaccount"))
                                                                     {
                                                                         regardingName = transactionEntity.GetAttributeValue<EntityReference>("mtccc_regardingaccount").Name;
                                                                     }
                                                                     StringBuilder transactionNameConstructor = new StringBuilder();
                                                                     transactionNameConstructor.Append(regardingName);
-                                                                    transactionNameConstructor.Append(((DataCollection<string, object>)creditCardEntity.Attributes)["mtccc_name"].ToString());
+                                                                    transactionNameConstructor.Append(creditCardEntity.Attributes["mtccc_name"].ToString());
 
                                                                     string tranName = transactionNameConstructor.ToString();
 
                                                                     if (tranName != string.Empty)
                                                                     {
-                                                                        ((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_name"] = tranName;
+                                                                        transactionEntity.Attributes["mtccc_name"] = tranName;
                                                                     }
                                                                 }
                                                                 else if (response1.ACK == "Failure" || response1.ACK == "Failure with Warning")
                                                                 {
-                                                                    if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_transactionid"))
+                                                                    if (transactionEntity.Attributes.Contains("mtccc_transactionid"))
                                                                     {
-                                                                        ((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_transactionid"] = response1.TransactionID.ToString();
+                                                                        transactionEntity.Attributes["mtccc_transactionid"] = response1.TransactionID.ToString();
                                                                     }
                                                                     else
                                                                     {
-                                                                        ((DataCollection<string, object>)transactionEntity.Attributes).Add("mtccc_transactionid", response1.TransactionID.ToString());
+                                                                        transactionEntity.Attributes.Add("mtccc_transactionid", response1.TransactionID.ToString());
                                                                     }
 
-                                                                    if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_transactionresult"))
+                                                                    if (transactionEntity.Attributes.Contains("mtccc_transactionresult"))
                                                                     {
-                                                                        ((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_transactionresult"] = response1.Message.ToString();
+                                                                        transactionEntity.Attributes["mtccc_transactionresult"] = response1.Message.ToString();
                                                                     }
                                                                     else
                                                                     {
-                                                                        ((DataCollection<string, object>)transactionEntity.Attributes).Add("mtccc_transactionresult", response1.Message.ToString());
+                                                                        transactionEntity.Attributes.Add("mtccc_transactionresult", response1.Message.ToString());
                                                                     }
 
 
                                                                     DateTime TransactionDateTime = Convert.ToDateTime(response1.TransactionDate.ToString());
-                                                                    if (((DataCollection<string, object>)transactionEntity.Attributes).Contains("mtccc_transactiondate"))
+                                                                    if (transactionEntity.Attributes.Contains("mtccc_transactiondate"))
                                                                     {
-                                                                        ((DataCollection<string, object>)transactionEntity.Attributes)["mtccc_transactiondate"] = TransactionDateTime;
+                                                                        transactionEntity.Attributes["mtccc_transactiondate"] = TransactionDateTime;
                                                                     }
                                                                     else
                                                                     {
-                                                                        ((DataCollection<string, object>)transactionEntity.Attributes).Add("mtccc_transactiondate", TransactionDateTime);
+                                                                        transactionEntity.Attributes.Add("mtccc_transactiondate", TransactionDateTime);
                                                                     }
                                                                 }
 
@@ -609,7 +609,7 @@ namespace CreditCardProcessing_Plugin
                 entity.Attributes.Add("mtccc_name", "mtccc_creditcardtransaction");
                 entity.Attributes.Add("mtccc_prefix", "CCPMT");
                 entity.Attributes.Add("mtccc_autonumberenabled", "yes");
-                entity.Attributes.Add("mtccc_numberofdigits", Convert.ToInt32(9));
+                entity.Attributes.Add("mtccc_numberofdigits", 9);
                 entity.Attributes.Add("mtccc_startingvalue", initialStart);
                 entity.Attributes.Add("mtccc_currentvalue", initialCurrent);
                 Guid id = _service.Create(entity);
@@ -689,7 +689,7 @@ namespace CreditCardProcessing_Plugin
             setStateRequest.EntityMoniker.LogicalName = entity;
             setStateRequest.State = new OptionSetValue(1);
             setStateRequest.Status = new OptionSetValue(2);
-            SetStateResponse response = (SetStateResponse)service.Execute(setStateRequest);
+            service.Execute(setStateRequest);
         }
 
         /// <summary>
@@ -707,7 +707,7 @@ namespace CreditCardProcessing_Plugin
             setStateRequest.EntityMoniker.LogicalName = entity;
             setStateRequest.State = new OptionSetValue(1);
             setStateRequest.Status = new OptionSetValue(2);
-            SetStateResponse response = (SetStateResponse)service.Execute(setStateRequest);
+            service.Execute(setStateRequest);
         }
 
         /// <summary>
