@@ -18,7 +18,7 @@ namespace CreditCardProcessing_Plugin
     {
         #region Events and Methods
 
-            #region Reservation
+            #region Execute
 
         public void Execute(IServiceProvider serviceProvider)
         {
@@ -39,17 +39,16 @@ namespace CreditCardProcessing_Plugin
 
                 Guid authorizeNetEntityUserId = transactionEntity.Contains("ownerid") ? transactionEntity.GetAttributeValue<EntityReference>("ownerid").Id : Guid.Empty;
 
-                string cardNumber = "";
-                string securityCode = "";
+                string customerProfileId = "";
+                string customerPaymentId = "";
 
-                string transactionID = "";
-                string authenticationIndicator = "";
-                string financialInstitution = "";
+                string transactionStatus = "";
+                string cardCode = "";
                 string authorizationIDNumber = "";
 
                 IGatewayResponse response = null;
 
-                IGatewayResponse response2 = null;
+                IGatewayResponse captureResponse = null;
 
                 string capture = "";
                 decimal amount = 0.00m;
@@ -108,7 +107,7 @@ namespace CreditCardProcessing_Plugin
 
                                                 if (creditCardEntity.Contains("mtccc_encryptedtoken"))
                                                 {
-                                                    securityCode = creditCardEntity.Attributes["mtccc_encryptedtoken"].ToString();
+                                                    customerPaymentId = creditCardEntity.Attributes["mtccc_encryptedtoken"].ToString();
                                                 }
 
                                                 if (transactionEntity.Contains("mtccc_amount"))
@@ -135,21 +134,23 @@ namespace CreditCardProcessing_Plugin
                                                         orderNumber = invoiceEntity.Attributes["invoicenumber"].ToString();
                                                     }
                                                 }
-                                                if (securityCode != "" && securityCode != string.Empty)
+                                                // Until it is split here, customerPaymentId holds the whole token: the
+                                                // encrypted profile id and payment profile id joined by '$'.
+                                                if (customerPaymentId != "" && customerPaymentId != string.Empty)
                                                 {
-                                                    char[] delemiter = { '$' };
-                                                    string[] fields = securityCode.Split(delemiter);
-                                                    cardNumber = StringCipher.Decrypt(fields[0], "YOUR_PASSPHRASE");
-                                                    securityCode = StringCipher.Decrypt(fields[1], "YOUR_PASSPHRASE");
+                                                    char[] delimiter = { '$' };
+                                                    string[] fields = customerPaymentId.Split(delimiter);
+                                                    customerProfileId = StringCipher.Decrypt(fields[0], "YOUR_PASSPHRASE");
+                                                    customerPaymentId = StringCipher.Decrypt(fields[1], "YOUR_PASSPHRASE");
                                                 }
-                                                if (cardNumber != "" && securityCode != "" && cardNumber != string.Empty && securityCode != string.Empty && amount != 0.00m)
+                                                if (customerProfileId != "" && customerPaymentId != "" && customerProfileId != string.Empty && customerPaymentId != string.Empty && amount != 0.00m)
                                                 {
                                                     try
                                                     {
                                                         Customer customer = null;
                                                         try
                                                         {
-                                                            customer = cGateway.GetCustomer(cardNumber);
+                                                            customer = cGateway.GetCustomer(customerProfileId);
                                                         }
                                                         catch (Exception ex)
                                                         {
@@ -168,7 +169,7 @@ namespace CreditCardProcessing_Plugin
                                                         {
                                                             throw new InvalidPluginExecutionException("Amount must not be zero");
                                                         }
-                                                        AuthorizeNet.Order order = new AuthorizeNet.Order(cardNumber, securityCode, sb.ToString()) { InvoiceNumber = orderNumber == string.Empty || orderNumber.Trim() == "" ? "" : orderNumber, Amount = amount };
+                                                        AuthorizeNet.Order order = new AuthorizeNet.Order(customerProfileId, customerPaymentId, sb.ToString()) { InvoiceNumber = orderNumber == string.Empty || orderNumber.Trim() == "" ? "" : orderNumber, Amount = amount };
 
                                                         //create a new AIM Authorization response;
 
@@ -179,7 +180,7 @@ namespace CreditCardProcessing_Plugin
                                                         }
                                                         if (creditCardEntity.Attributes.Contains("mtccc_cardcode"))
                                                         {
-                                                            financialInstitution = creditCardEntity.Attributes["mtccc_cardcode"].ToString();
+                                                            cardCode = creditCardEntity.Attributes["mtccc_cardcode"].ToString();
                                                         }
                                                         if (transactionEntity.Attributes.Contains("mtccc_authorizationid"))
                                                         {
@@ -188,14 +189,13 @@ namespace CreditCardProcessing_Plugin
 
                                                         if (capture == "1")
                                                         {
-                                                            response2 = cGateway.AuthorizeAndCapture(order);
-                                                            response = response2;
+                                                            captureResponse = cGateway.AuthorizeAndCapture(order);
+                                                            response = captureResponse;
                                                         }
                                                         else
                                                         {
                                                             response = cGateway.Authorize(order);
                                                         }
-                                                        transactionID = response.TransactionID;
                                                         if (response.Message != "This transaction has been approved.")
                                                         {
                                                             if (transactionEntity.Attributes.Contains("mtccc_transactionid"))
@@ -278,29 +278,29 @@ namespace CreditCardProcessing_Plugin
                                                         }
                                                         if (response != null)
                                                         {
-                                                            authenticationIndicator = cGateway.GetTransactionDetail(response.TransactionID);
-                                                            if (authenticationIndicator == "capturedPendingSettlement")
+                                                            transactionStatus = cGateway.GetTransactionDetail(response.TransactionID);
+                                                            if (transactionStatus == "capturedPendingSettlement")
                                                             {
-                                                                authenticationIndicator = "Captured/Pending Settlement";
+                                                                transactionStatus = "Captured/Pending Settlement";
                                                             }
-                                                            if (authenticationIndicator == "authorizedPendingCapture")
+                                                            if (transactionStatus == "authorizedPendingCapture")
                                                             {
-                                                                authenticationIndicator = "Authorized/Pending Capture";
+                                                                transactionStatus = "Authorized/Pending Capture";
                                                             }
-                                                            transactionEntity.Attributes["mtccc_authorizetransactionstatus"] = authenticationIndicator;
+                                                            transactionEntity.Attributes["mtccc_authorizetransactionstatus"] = transactionStatus;
                                                         }
                                                         else
                                                         {
-                                                            authenticationIndicator = cGateway.GetTransactionDetail(response.TransactionID);
-                                                            if (authenticationIndicator == "capturedPendingSettlement")
+                                                            transactionStatus = cGateway.GetTransactionDetail(response.TransactionID);
+                                                            if (transactionStatus == "capturedPendingSettlement")
                                                             {
-                                                                authenticationIndicator = "Captured/Pending Settlement";
+                                                                transactionStatus = "Captured/Pending Settlement";
                                                             }
-                                                            if (authenticationIndicator == "authorizedPendingCapture")
+                                                            if (transactionStatus == "authorizedPendingCapture")
                                                             {
-                                                                authenticationIndicator = "Authorized/Pending Capture";
+                                                                transactionStatus = "Authorized/Pending Capture";
                                                             }
-                                                            transactionEntity.Attributes["mtccc_authorizetransactionstatus"] = authenticationIndicator;
+                                                            transactionEntity.Attributes["mtccc_authorizetransactionstatus"] = transactionStatus;
                                                         }
                                                     }
                                                     catch (InvalidPluginExecutionException ex)
@@ -313,7 +313,7 @@ namespace CreditCardProcessing_Plugin
                                                     }
 
                                                     service.Update(transactionEntity);
-                                                    if (response2 != null)
+                                                    if (captureResponse != null)
                                                     {
                                                         DeactivateTransaction(transactionEntity.LogicalName, transactionEntity.Id, service);
                                                     }
@@ -343,8 +343,7 @@ namespace CreditCardProcessing_Plugin
                                                     objRequest.Method = "DoDirectPayment";
                                                     objRequest.Action = "Authorization";
                                                     amount = transactionEntity.Contains("mtccc_amount") ? ((Money)transactionEntity.Attributes["mtccc_amount"]).Value : 0.00m;
-                                                    string amt = amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
-                                                    objRequest.Amount = amt;
+                                                    objRequest.Amount = amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
                                                     if (creditCardEntity.Contains("mtccc_type"))
                                                     {
                                                         string cardType = "";
@@ -366,10 +365,9 @@ namespace CreditCardProcessing_Plugin
                                                         }
                                                         objRequest.CardType = cardType;
                                                     }
-                                                    securityCode = creditCardEntity.Attributes["mtccc_encryptedtoken"].ToString();
 
-                                                    char[] delemiter = { '$' };
-                                                    string[] fields = securityCode.Split(delemiter);
+                                                    char[] delimiter = { '$' };
+                                                    string[] fields = creditCardEntity.Attributes["mtccc_encryptedtoken"].ToString().Split(delimiter);
                                                     objRequest.CardNumber = StringCipher.Decrypt(fields[0], "YOUR_PASSPHRASE");
                                                     string ExpMonth = StringCipher.Decrypt(fields[1], "YOUR_PASSPHRASE");
                                                     string ExpYear = StringCipher.Decrypt(fields[2], "YOUR_PASSPHRASE");
@@ -435,32 +433,32 @@ namespace CreditCardProcessing_Plugin
                                                         }
                                                         else if (paypalGateWay.ProcessRequest(objRequest))
                                                         {
-                                                            PaypalGatewayResponse response1 = paypalGateWay.Response;
+                                                            PaypalGatewayResponse paypalResponse = paypalGateWay.Response;
 
-                                                            if (response1 != null)
+                                                            if (paypalResponse != null)
                                                             {
-                                                                if (response1.ACK == "Success" || response1.ACK == "Success with Warning")
+                                                                if (paypalResponse.ACK == "Success" || paypalResponse.ACK == "Success with Warning")
                                                                 {
                                                                     if (transactionEntity.Attributes.Contains("mtccc_transactionid"))
                                                                     {
-                                                                        transactionEntity.Attributes["mtccc_transactionid"] = response1.TransactionID.ToString();
+                                                                        transactionEntity.Attributes["mtccc_transactionid"] = paypalResponse.TransactionID;
                                                                     }
                                                                     else
                                                                     {
-                                                                        transactionEntity.Attributes.Add("mtccc_transactionid", response1.TransactionID.ToString());
+                                                                        transactionEntity.Attributes.Add("mtccc_transactionid", paypalResponse.TransactionID);
                                                                     }
 
                                                                     if (transactionEntity.Attributes.Contains("mtccc_transactionresult"))
                                                                     {
-                                                                        transactionEntity.Attributes["mtccc_transactionresult"] = response1.Message.ToString();
+                                                                        transactionEntity.Attributes["mtccc_transactionresult"] = paypalResponse.Message;
                                                                     }
                                                                     else
                                                                     {
-                                                                        transactionEntity.Attributes.Add("mtccc_transactionresult", response1.Message.ToString());
+                                                                        transactionEntity.Attributes.Add("mtccc_transactionresult", paypalResponse.Message);
                                                                     }
 
 
-                                                                    DateTime TransactionDateTime = Convert.ToDateTime(response1.TransactionDate.ToString());
+                                                                    DateTime TransactionDateTime = Convert.ToDateTime(paypalResponse.TransactionDate);
                                                                     if (transactionEntity.Attributes.Contains("mtccc_transactiondate"))
                                                                     {
                                                                         transactionEntity.Attributes["mtccc_transactiondate"] = TransactionDateTime;
@@ -490,28 +488,28 @@ namespace CreditCardProcessing_Plugin
                                                                         transactionEntity.Attributes["mtccc_name"] = tranName;
                                                                     }
                                                                 }
-                                                                else if (response1.ACK == "Failure" || response1.ACK == "Failure with Warning")
+                                                                else if (paypalResponse.ACK == "Failure" || paypalResponse.ACK == "Failure with Warning")
                                                                 {
                                                                     if (transactionEntity.Attributes.Contains("mtccc_transactionid"))
                                                                     {
-                                                                        transactionEntity.Attributes["mtccc_transactionid"] = response1.TransactionID.ToString();
+                                                                        transactionEntity.Attributes["mtccc_transactionid"] = paypalResponse.TransactionID;
                                                                     }
                                                                     else
                                                                     {
-                                                                        transactionEntity.Attributes.Add("mtccc_transactionid", response1.TransactionID.ToString());
+                                                                        transactionEntity.Attributes.Add("mtccc_transactionid", paypalResponse.TransactionID);
                                                                     }
 
                                                                     if (transactionEntity.Attributes.Contains("mtccc_transactionresult"))
                                                                     {
-                                                                        transactionEntity.Attributes["mtccc_transactionresult"] = response1.Message.ToString();
+                                                                        transactionEntity.Attributes["mtccc_transactionresult"] = paypalResponse.Message;
                                                                     }
                                                                     else
                                                                     {
-                                                                        transactionEntity.Attributes.Add("mtccc_transactionresult", response1.Message.ToString());
+                                                                        transactionEntity.Attributes.Add("mtccc_transactionresult", paypalResponse.Message);
                                                                     }
 
 
-                                                                    DateTime TransactionDateTime = Convert.ToDateTime(response1.TransactionDate.ToString());
+                                                                    DateTime TransactionDateTime = Convert.ToDateTime(paypalResponse.TransactionDate);
                                                                     if (transactionEntity.Attributes.Contains("mtccc_transactiondate"))
                                                                     {
                                                                         transactionEntity.Attributes["mtccc_transactiondate"] = TransactionDateTime;
