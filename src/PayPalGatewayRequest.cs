@@ -137,7 +137,7 @@ public class PayPalGatewayRequest
                 set { _street1 = value; }
         }
 
-        public string Stree2
+        public string Street2
         {
                 get { return _street2; }
                 set { _street2 = value; }
@@ -161,7 +161,7 @@ public class PayPalGatewayRequest
                 set { _zip = value; }
         }
 
-        public string CoutryCode
+        public string CountryCode
         {
                 get { return _country; }
                 set { _country = value; }
@@ -222,11 +222,11 @@ public class PayPalGatewayRequest
                 requestList.Add("LASTNAME", LastName);
                 requestList.Add("CURRENCYCODE", CurrencyCode);
                 requestList.Add("STREET", Street1);
-                requestList.Add("STREET2", Stree2);
+                requestList.Add("STREET2", Street2);
                 requestList.Add("CITY", City);
                 requestList.Add("STATE", State);
                 requestList.Add("ZIP", Zip);
-                requestList.Add("COUNTRYCODE", CoutryCode);
+                requestList.Add("COUNTRYCODE", CountryCode);
                 requestList.Add("EMAIL", Email);
                 requestList.Add("AUTHORIZATIONID", AuthorizationId);
                 requestList.Add("COMPLETETYPE", TrComplete);

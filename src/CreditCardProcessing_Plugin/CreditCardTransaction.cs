@@ -396,7 +396,7 @@ namespace CreditCardProcessing_Plugin
                                                     }
                                                     if (creditCardEntity.Contains("mtccc_address1_line2"))
                                                     {
-                                                        objRequest.Stree2 = creditCardEntity.Attributes["mtccc_address1_line2"].ToString();
+                                                        objRequest.Street2 = creditCardEntity.Attributes["mtccc_address1_line2"].ToString();
                                                     }
                                                     if (creditCardEntity.Contains("mtccc_bill_to_city"))
                                                     {
@@ -412,11 +412,11 @@ namespace CreditCardProcessing_Plugin
                                                     }
                                                     if (!creditCardEntity.Contains("mtccc_bill_to_country"))
                                                     {
-                                                        objRequest.CoutryCode = "US";
+                                                        objRequest.CountryCode = "US";
                                                     }
                                                     else
                                                     {
-                                                        objRequest.CoutryCode = creditCardEntity.Attributes["mtccc_bill_to_country"].ToString();
+                                                        objRequest.CountryCode = creditCardEntity.Attributes["mtccc_bill_to_country"].ToString();
                                                     }
 
 
