@@ -20,7 +20,7 @@ namespace CreditCardProcessing_Plugin
         {
             IPluginExecutionContext context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
             IOrganizationServiceFactory serviceFactory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
-            IOrganizationService service = (IOrganizationService)serviceFactory.CreateOrganizationService(context.UserId);
+            IOrganizationService service = serviceFactory.CreateOrganizationService(context.UserId);
 
 
             if (context.Depth <= 2)
@@ -38,10 +38,10 @@ namespace CreditCardProcessing_Plugin
                     {
                         try
                         {
-                            String website = "", apiLoginID = "", apiTransactionKey = "", email = "", cardNumber = "", accountName = "", paymentProfileAsString = "";
+                            String encryptedToken = "", apiLoginID = "", apiTransactionKey = "", email = "", cardNumber = "", accountName = "", paymentProfileAsString = "";
                             int month = 0, year = 0;
                             AuthorizeNet.Address billingAddress = new AuthorizeNet.Address();
-                            string encryptedToken = string.Empty;
+                            string lastFourDigits = string.Empty;
                             Guid _gateway = entity.GetAttributeValue<EntityReference>("mtccc_paymentgateway").Id;
                             if (_gateway != Guid.Empty)
                             {
@@ -86,15 +86,15 @@ namespace CreditCardProcessing_Plugin
                                         }
                                         if (entity.Contains("mtccc_contact"))
                                         {
-                                            Guid _accID = entity.GetAttributeValue<EntityReference>("mtccc_contact").Id;
+                                            Guid _contactID = entity.GetAttributeValue<EntityReference>("mtccc_contact").Id;
                                             string[] _item = new[]{
                                             "parentcustomerid",
                                             "contactid"
                                         };
-                                            Entity _entity = service.Retrieve("contact", _accID, new ColumnSet(_item));
-                                            if (_entity != null && _entity.Contains("parentcustomerid"))
+                                            Entity _contact = service.Retrieve("contact", _contactID, new ColumnSet(_item));
+                                            if (_contact != null && _contact.Contains("parentcustomerid"))
                                             {
-                                                accountAsString = _entity.GetAttributeValue<EntityReference>("parentcustomerid").Name;
+                                                accountAsString = _contact.GetAttributeValue<EntityReference>("parentcustomerid").Name;
                                             }
                                         }
                                         else if (entity.Contains("mtccc_account"))
@@ -118,9 +118,9 @@ namespace CreditCardProcessing_Plugin
                                             entity.Attributes.Add("mtccc_creditcardencrypt", enstr);
 
 
-                                            encryptedToken = cardNumber.Remove(0, cardNumber.Length - 4);
+                                            lastFourDigits = cardNumber.Remove(0, cardNumber.Length - 4);
                                             sb.Append(accountName);
-                                            sb.Append(encryptedToken);
+                                            sb.Append(lastFourDigits);
                                             accountName = sb.ToString();
 
                                         }
@@ -200,24 +200,24 @@ namespace CreditCardProcessing_Plugin
                                             if (paymentProfileAsString != null && paymentProfileAsString != "")
                                             {
                                                 StringBuilder sb = new System.Text.StringBuilder();
-                                                website = StringCipher.Encrypt(_cus.ProfileID.Trim(), "YOUR_PASSPHRASE");
-                                                sb.Append(website);
+                                                encryptedToken = StringCipher.Encrypt(_cus.ProfileID.Trim(), "YOUR_PASSPHRASE");
+                                                sb.Append(encryptedToken);
                                                 sb.Append("$");
-                                                website = sb.ToString();
+                                                encryptedToken = sb.ToString();
 
                                                 sb = new StringBuilder();
-                                                sb.Append(website);
+                                                sb.Append(encryptedToken);
                                                 sb.Append(StringCipher.Encrypt(paymentProfileAsString.Trim(), "YOUR_PASSPHRASE"));
-                                                website = sb.ToString();
+                                                encryptedToken = sb.ToString();
 
                                                 AuthorizeNet.Customer cusUpdate = gateway.GetCustomer(_cus.ProfileID);
                                                 if (entity.Contains("mtccc_encryptedtoken"))
                                                 {
-                                                    entity.Attributes["mtccc_encryptedtoken"] = website.Trim();
+                                                    entity.Attributes["mtccc_encryptedtoken"] = encryptedToken.Trim();
                                                 }
                                                 else
                                                 {
-                                                    entity.Attributes.Add("mtccc_encryptedtoken", website.Trim());
+                                                    entity.Attributes.Add("mtccc_encryptedtoken", encryptedToken.Trim());
                                                 }
                                                 if (entity.Contains("mtccc_name"))
                                                 {
@@ -252,49 +252,49 @@ namespace CreditCardProcessing_Plugin
                                                 String token = entity.Attributes["mtccc_name"].ToString().Trim();
 
                                                 token = System.Text.RegularExpressions.Regex.Replace(token, "[ -/._#]", "");
-                                                website = StringCipher.Encrypt(token, "YOUR_PASSPHRASE");
-                                                encryptedToken = token.Remove(0, token.Length - 4);
+                                                encryptedToken = StringCipher.Encrypt(token, "YOUR_PASSPHRASE");
+                                                lastFourDigits = token.Remove(0, token.Length - 4);
                                                 StringBuilder sb = new StringBuilder();
                                                 sb.Append("XXXX");
-                                                sb.Append(encryptedToken);
+                                                sb.Append(lastFourDigits);
                                                 entity.Attributes["mtccc_name"] = sb.ToString();
                                                 sb = new StringBuilder();
                                                 sb.Append(accountName);
-                                                sb.Append(encryptedToken);
+                                                sb.Append(lastFourDigits);
                                                 accountName = sb.ToString();
                                             }
                                             if (entity.Contains("mtccc_expmonth"))
                                             {
                                                 month = Convert.ToInt32(entity.Attributes["mtccc_expmonth"].ToString());
                                                 StringBuilder sb = new StringBuilder();
-                                                sb.Append(website);
+                                                sb.Append(encryptedToken);
                                                 sb.Append("$");
-                                                website = sb.ToString();
+                                                encryptedToken = sb.ToString();
                                                 sb = new StringBuilder();
-                                                sb.Append(website);
+                                                sb.Append(encryptedToken);
                                                 sb.Append(StringCipher.Encrypt(entity.Attributes["mtccc_expmonth"].ToString(), "YOUR_PASSPHRASE"));
-                                                website = sb.ToString();
+                                                encryptedToken = sb.ToString();
 
                                             }
                                             if (entity.Contains("mtccc_expyear"))
                                             {
                                                 year = Convert.ToInt32(entity.Attributes["mtccc_expyear"]);
                                                 StringBuilder sb = new StringBuilder();
-                                                sb.Append(website);
+                                                sb.Append(encryptedToken);
                                                 sb.Append("$");
-                                                website = sb.ToString();
+                                                encryptedToken = sb.ToString();
                                                 sb = new StringBuilder();
-                                                sb.Append(website);
+                                                sb.Append(encryptedToken);
                                                 sb.Append(StringCipher.Encrypt(entity.Attributes["mtccc_expyear"].ToString(), "YOUR_PASSPHRASE"));
-                                                website = sb.ToString();
+                                                encryptedToken = sb.ToString();
 
                                                 if (entity.Contains("mtccc_encryptedtoken"))
                                                 {
-                                                    entity.Attributes["mtccc_encryptedtoken"] = website.Trim();
+                                                    entity.Attributes["mtccc_encryptedtoken"] = encryptedToken.Trim();
                                                 }
                                                 else
                                                 {
-                                                    entity.Attributes.Add("mtccc_encryptedtoken", website.Trim());
+                                                    entity.Attributes.Add("mtccc_encryptedtoken", encryptedToken.Trim());
                                                 }
                                                 sb = new System.Text.StringBuilder();
                                                 sb.Append(entity.GetAttributeValue<string>("mtccc_billtofirstname"));
@@ -312,8 +312,8 @@ namespace CreditCardProcessing_Plugin
                                                 sb.Append(month.ToString());
                                                 sb.Append("-1-");
                                                 sb.Append(year.ToString());
-                                                DateTime niomber = DateTime.Parse(sb.ToString(), System.Globalization.CultureInfo.InvariantCulture);
-                                                var startingDate = new DateTime(niomber.Year, niomber.Month, 1);
+                                                DateTime expiryDate = DateTime.Parse(sb.ToString(), System.Globalization.CultureInfo.InvariantCulture);
+                                                var startingDate = new DateTime(expiryDate.Year, expiryDate.Month, 1);
                                                 startingDate = startingDate.AddMonths(1);
                                                 var lastDate = startingDate.AddDays(-1);
                                                 if (lastDate <= DateTime.Now)
@@ -353,10 +353,10 @@ namespace CreditCardProcessing_Plugin
             query.ColumnSet = new ColumnSet(FullColumns);
             query.Criteria.AddCondition("statecode", ConditionOperator.Equal, new object[] { 0 });
             query.Criteria.AddCondition("mtccc_paymentgateway", ConditionOperator.Equal, new object[] { gateWay });
-            EntityCollection entites = _service.RetrieveMultiple(query);
-            if (entites != null && entites.Entities.Count > 0)
+            EntityCollection entities = _service.RetrieveMultiple(query);
+            if (entities != null && entities.Entities.Count > 0)
             {
-                return entites.Entities[0];
+                return entities.Entities[0];
             }
             else
                 return null;
