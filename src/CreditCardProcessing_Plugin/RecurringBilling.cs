@@ -39,14 +39,13 @@ namespace CreditCardProcessing_Plugin
             CreateSubscription subgateway = null;
             ARBCreateSubscriptionResponse response = null;
             ARBCancelSubscriptionResponse cancelResponse;
-            var ARBPlanAmount = (decimal)0.00;
-            Guid recBillEntCreaditCardId = Guid.Empty;
+            Guid recBillEntCreditCardId = Guid.Empty;
             Guid ownerid = Guid.Empty;
             // do this for create or update
             if (pluginContext.InputParameters.Contains("Target") && pluginContext.InputParameters["Target"] is Entity)
             {
 
-                recBillEntity = (Entity)_service.Retrieve(pluginContext.PrimaryEntityName, pluginContext.PrimaryEntityId, new ColumnSet("mtccc_name",
+                recBillEntity = _service.Retrieve(pluginContext.PrimaryEntityName, pluginContext.PrimaryEntityId, new ColumnSet("mtccc_name",
                                                                                                                               "mtccc_subcriptionstartdate",
                                                                                                                               "mtccc_subscriptiontype",
                                                                                                                               "mtccc_subscriptioninterval",
@@ -74,14 +73,14 @@ namespace CreditCardProcessing_Plugin
                                                                                                                               ));
                 t.Trace("recurring billing entity" + recBillEntity);
 
-                recBillEntCreaditCardId = recBillEntity.Contains("mtccc_creditcarddetails") && recBillEntity.GetAttributeValue<EntityReference>("mtccc_creditcarddetails") != null ? recBillEntity.GetAttributeValue<EntityReference>("mtccc_creditcarddetails").Id : Guid.Empty;
-                t.Trace("recBillEntCreaditCardId" + recBillEntCreaditCardId);
+                recBillEntCreditCardId = recBillEntity.Contains("mtccc_creditcarddetails") && recBillEntity.GetAttributeValue<EntityReference>("mtccc_creditcarddetails") != null ? recBillEntity.GetAttributeValue<EntityReference>("mtccc_creditcarddetails").Id : Guid.Empty;
+                t.Trace("recBillEntCreditCardId" + recBillEntCreditCardId);
 
                 ownerid = recBillEntity.Attributes.Contains("ownerid") ? recBillEntity.GetAttributeValue<EntityReference>("ownerid").Id : Guid.Empty;
                 t.Trace("Ownerid" + ownerid);
 
 
-                Entity creditCardEntity_ = (Entity)_service.Retrieve("mtccc_creditcard", recBillEntCreaditCardId, new ColumnSet(
+                Entity creditCardEntity_ = _service.Retrieve("mtccc_creditcard", recBillEntCreditCardId, new ColumnSet(
                                                                                     "mtccc_paymentgateway",
                                                                                     "mtccc_encryptedtoken",
                                                                                     "mtccc_name",
@@ -117,7 +116,7 @@ namespace CreditCardProcessing_Plugin
 
                         if (paymentGateway != Guid.Empty)
                         {
-                            Entity gatewayEntity = (Entity)_service.Retrieve("mtccc_authorization", paymentGateway, new ColumnSet(
+                            Entity gatewayEntity = _service.Retrieve("mtccc_authorization", paymentGateway, new ColumnSet(
                                     "mtccc_exceptionuser",
                                     "mtccc_paymentgateway",
                                     "mtccc_connectiontype",
@@ -280,7 +279,7 @@ namespace CreditCardProcessing_Plugin
                                                     t.Trace("hello1");
 
 
-                                                    response = (ARBCreateSubscriptionResponse)subgateway.Run(subscription, t);
+                                                    response = subgateway.Run(subscription, t);
                                                     t.Trace("hello5");
                                                 }
 
@@ -326,7 +325,7 @@ namespace CreditCardProcessing_Plugin
                                             request.EntityMoniker = new EntityReference(pluginContext.PrimaryEntityName, pluginContext.PrimaryEntityId);
                                             request.State = new OptionSetValue(1);  //inactive State
                                             request.Status = new OptionSetValue(2); // Subscription Status as Cancelled
-                                            var responce1 = (Microsoft.Crm.Sdk.Messages.SetStateResponse)_service.Execute(request);
+                                            _service.Execute(request);
                                         }
                                     }
                                 }
@@ -368,9 +367,9 @@ namespace CreditCardProcessing_Plugin
         /// </summary>
         /// <param name="updateStatus"></param>
         /// <returns></returns>
-        int SubsciptionStatusValue(ARBSubscriptionStatusEnum updateStatus)
+        int SubscriptionStatusValue(ARBSubscriptionStatusEnum updateStatus)
         {
-            var subscriptionStatusstr = (((updateStatus).ToString()));
+            var subscriptionStatusstr = updateStatus.ToString();
             switch (subscriptionStatusstr)
             {
                 case "active":

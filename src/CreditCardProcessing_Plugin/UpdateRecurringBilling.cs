@@ -49,7 +49,7 @@ namespace CreditCardProcessing_Plugin
             string crmApiLogin = string.Empty;
             string crmApiTransactionKey = string.Empty;
             decimal paymentAmount = new decimal(0.00);
-            Guid recBillEntCreaditCardId = Guid.Empty;
+            Guid recBillEntCreditCardId = Guid.Empty;
             Guid recBillEntOwnerId = Guid.Empty;
 
             if (context.InputParameters.Contains("Target") && context.InputParameters["Target"] is Entity)
@@ -66,15 +66,15 @@ namespace CreditCardProcessing_Plugin
 
                 // Guid.Empty stands for "no card linked". The card is then not retrieved, and
                 // nothing is sent.
-                recBillEntCreaditCardId = recurringBillingEntity.Contains("mtccc_creditcarddetails") && recurringBillingEntity.GetAttributeValue<EntityReference>("mtccc_creditcarddetails") != null ? recurringBillingEntity.GetAttributeValue<EntityReference>("mtccc_creditcarddetails").Id : Guid.Empty;
-                tracingService.Trace("recBillEntCreaditCardId" + recBillEntCreaditCardId);
+                recBillEntCreditCardId = recurringBillingEntity.Contains("mtccc_creditcarddetails") && recurringBillingEntity.GetAttributeValue<EntityReference>("mtccc_creditcarddetails") != null ? recurringBillingEntity.GetAttributeValue<EntityReference>("mtccc_creditcarddetails").Id : Guid.Empty;
+                tracingService.Trace("recBillEntCreditCardId" + recBillEntCreditCardId);
                 // Empty ownerid becomes Guid.Empty. That can match the exception-user test below
                 // when the gateway has no exception user set.
                 recBillEntOwnerId = recurringBillingEntity.Attributes.Contains("ownerid") ? recurringBillingEntity.GetAttributeValue<EntityReference>("ownerid").Id : Guid.Empty;
                 tracingService.Trace("Ownerid" + recBillEntOwnerId);
 
                 //Get CreditCard
-                Entity creditcard = recBillEntCreaditCardId == Guid.Empty ? null : service.Retrieve("mtccc_creditcard", recBillEntCreaditCardId, new ColumnSet("mtccc_paymentgateway", "mtccc_encryptedtoken", "mtccc_name",
+                Entity creditcard = recBillEntCreditCardId == Guid.Empty ? null : service.Retrieve("mtccc_creditcard", recBillEntCreditCardId, new ColumnSet("mtccc_paymentgateway", "mtccc_encryptedtoken", "mtccc_name",
                     "mtccc_type", "mtccc_address1_line1", "mtccc_address1_line2", "mtccc_address1_line3", "mtccc_bill_to_city", "mtccc_billtostate",
                     "mtccc_bill_to_country", "mtccc_bill_to_zip", "mtccc_billtofirstname", "mtccc_lastname", "mtccc_bill_to_email", "mtccc_cardcode",
                     "mtccc_expmonth", "mtccc_expyear", "mtccc_creditcardencrypt", "mtccc_account","mtccc_contact"));
