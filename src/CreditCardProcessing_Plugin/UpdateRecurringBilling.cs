@@ -48,7 +48,7 @@ namespace CreditCardProcessing_Plugin
             }
             string crmApiLogin = string.Empty;
             string crmApiTransactionKey = string.Empty;
-            decimal paymentAmount = new decimal(0.00);
+            decimal paymentAmount = 0m;
             Guid recBillEntCreditCardId = Guid.Empty;
             Guid recBillEntOwnerId = Guid.Empty;
 
@@ -138,7 +138,7 @@ namespace CreditCardProcessing_Plugin
                                 {
                                     tracingService.Trace("Update");
                                     // An empty payment amount stays 0, which the gateway refuses.
-                                    paymentAmount = recurringBillingEntity.Contains("mtccc_paymentamount") ? (recurringBillingEntity.GetAttributeValue<Money>("mtccc_paymentamount")).Value : paymentAmount;
+                                    paymentAmount = recurringBillingEntity.Contains("mtccc_paymentamount") ? recurringBillingEntity.GetAttributeValue<Money>("mtccc_paymentamount").Value : paymentAmount;
                                    
                                     var interval = new paymentScheduleTypeInterval();
                                     // Convert.ToInt16 throws OverflowException when the value is
@@ -232,11 +232,11 @@ namespace CreditCardProcessing_Plugin
                                     // The indexer throws when the encrypted number is missing. It
                                     // is decrypted only in memory and placed straight into the
                                     // request.
-                                    string creditCardEnct = ((creditcard)["mtccc_creditcardencrypt"]).ToString();
+                                    string creditCardEncrypt = creditcard["mtccc_creditcardencrypt"].ToString();
                                     var creditCard = new creditCardType
                                     {
-                                        cardNumber = StringCipher.Decrypt(creditCardEnct, "YOUR_PASSPHRASE"),            // card number should be an appropriately formatted string
-                                        expirationDate = ((creditcard)["mtccc_expyear"]).ToString() + "-" + ((creditcard)["mtccc_expmonth"]).ToString()          // expiration date should be an appropriately formatted string 
+                                        cardNumber = StringCipher.Decrypt(creditCardEncrypt, "YOUR_PASSPHRASE"),            // card number should be an appropriately formatted string
+                                        expirationDate = creditcard["mtccc_expyear"].ToString() + "-" + creditcard["mtccc_expmonth"].ToString()          // expiration date should be an appropriately formatted string 
                                     };
 
                                     var paymentformat = new paymentType
@@ -248,7 +248,7 @@ namespace CreditCardProcessing_Plugin
                                     {
                                         name = recurringBillingEntity.Contains("mtccc_subcriptionname") ? recurringBillingEntity.GetAttributeValue<string>("mtccc_subcriptionname").ToString() : string.Empty,
                                         amount = paymentAmount,                             // set recurring payment that has to be done
-                                        trialAmount = recurringBillingEntity.Contains("mtccc_trailamount") ? recurringBillingEntity.GetAttributeValue<Money>("mtccc_trailamount").Value : new Decimal(0),
+                                        trialAmount = recurringBillingEntity.Contains("mtccc_trailamount") ? recurringBillingEntity.GetAttributeValue<Money>("mtccc_trailamount").Value : 0,
                                         paymentSchedule = schedule,                         // reference the payment schedule object
                                         billTo = billTo,                                    // associate the bill to information with the transaction
                                         payment = paymentformat                             // associate the payment information with the transaction
