@@ -24,13 +24,13 @@ namespace CreditCardProcessing_Plugin
         /// </summary>
         public void DeactivateRefund(string entity, Guid refundId, IOrganizationService _service)
         {
-            SetStateRequest stateRequset = new SetStateRequest()
+            SetStateRequest stateRequest = new SetStateRequest()
             {
                 EntityMoniker = new EntityReference(entity, refundId),
                 State = new OptionSetValue(1), //Inactive Code is 1
                 Status = new OptionSetValue(2)
             };
-            _service.Execute(stateRequset);
+            _service.Execute(stateRequest);
         }
 
 
@@ -40,13 +40,13 @@ namespace CreditCardProcessing_Plugin
         /// </summary>
         public void DeactivateTransaction(string entity, Guid tranID, IOrganizationService _service)
         {
-            SetStateRequest stateRequset = new SetStateRequest()
+            SetStateRequest stateRequest = new SetStateRequest()
             {
                 EntityMoniker = new EntityReference(entity, tranID),
                 State = new OptionSetValue(1), //Inactive Code is 1
                 Status = new OptionSetValue(621260002) //Refunded status
             };
-            _service.Execute(stateRequset);
+            _service.Execute(stateRequest);
         }
         /// <summary>
         /// Each step needs the previous one to succeed: the licence check, the refund record, the
@@ -85,7 +85,7 @@ namespace CreditCardProcessing_Plugin
             string customerPaymentId = "";
             string ccToken = "";
             bool connectionMode = false;
-            decimal amountTopUp = 0.00M;
+            decimal refundAmount = 0.00M;
             ICustomerGateway gateway;
             // Only the Create message is handled, matched case-insensitively. Other messages do
             // nothing.
@@ -128,7 +128,7 @@ namespace CreditCardProcessing_Plugin
                                                     // A missing connection type means test mode. Only an
                                                     // explicit true selects the live CustomerGateway.
                                                     connectionMode = (ePayGateway.Contains("mtccc_connectiontype")) ? Convert.ToBoolean(ePayGateway.Attributes["mtccc_connectiontype"]) : false;
-                                                    string invoiceid = "";
+                                                    string invoiceNumber = "";
                                                     string transactionId = string.Empty, authorizationId = string.Empty;
                                                     if (!connectionMode)
                                                     {
@@ -151,21 +151,19 @@ namespace CreditCardProcessing_Plugin
                                                         // The refund amount comes from a Money field. If it
                                                         // is missing, it stays 0.00, which blocks the refund
                                                         // at the check below.
-                                                        amountTopUp = Convert.ToDecimal(((Money)entity.Attributes["mtccc_refundamount"]).Value);
-                                                        _tracingService.Trace("amount : " + amountTopUp);
+                                                        refundAmount = ((Money)entity.Attributes["mtccc_refundamount"]).Value;
+                                                        _tracingService.Trace("amount : " + refundAmount);
 
                                                     }
                                                     // Query the Invoice to get the Invoice Number
                                                     if (tran.Contains("mtccc_invoice"))
                                                     {
-                                                        Guid rsrcdata = tran.GetAttributeValue<EntityReference>("mtccc_invoice").Id;
-                                                        var rsRequiredFieldsUir = _service;
-                                                        string[] rsActionrequiredFields = { "invoicenumber" };
-                                                        Entity userLicense = rsRequiredFieldsUir.Retrieve("invoice", rsrcdata, new ColumnSet(rsActionrequiredFields));
-                                                        if (userLicense != null && userLicense.Attributes.Contains("invoicenumber"))
+                                                        Guid invoiceId = tran.GetAttributeValue<EntityReference>("mtccc_invoice").Id;
+                                                        Entity invoice = _service.Retrieve("invoice", invoiceId, new ColumnSet("invoicenumber"));
+                                                        if (invoice != null && invoice.Attributes.Contains("invoicenumber"))
                                                         {
-                                                            invoiceid = userLicense.Attributes["invoicenumber"].ToString();
-                                                            _tracingService.Trace("invoice id : " + invoiceid);
+                                                            invoiceNumber = invoice.Attributes["invoicenumber"].ToString();
+                                                            _tracingService.Trace("invoice id : " + invoiceNumber);
                                                         }
                                                     }
                                                     if (tran.Contains("mtccc_transactionid"))
@@ -185,9 +183,9 @@ namespace CreditCardProcessing_Plugin
                                                         // id. Without a '$', index 1 throws, and the outer
                                                         // catch turns that into an
                                                         // InvalidPluginExecutionException.
-                                                        string[] nextattribute = ccToken.Split('$');
-                                                        customerProfileId = StringCipher.Decrypt(nextattribute[0], "YOUR_PASSPHRASE");
-                                                        customerPaymentId = StringCipher.Decrypt(nextattribute[1], "YOUR_PASSPHRASE");
+                                                        string[] tokenParts = ccToken.Split('$');
+                                                        customerProfileId = StringCipher.Decrypt(tokenParts[0], "YOUR_PASSPHRASE");
+                                                        customerPaymentId = StringCipher.Decrypt(tokenParts[1], "YOUR_PASSPHRASE");
                                                         _tracingService.Trace("profId decrypted");
                                                         _tracingService.Trace("paymentId decrypted");
                                                     }
@@ -201,10 +199,10 @@ namespace CreditCardProcessing_Plugin
                                                     // pass. If any is missing, nothing is refunded or
                                                     // deactivated, and no error is raised.
                                                     if (customerProfileId != "" && customerPaymentId != "" && customerProfileId != string.Empty
-                                                        && customerPaymentId != string.Empty && amountTopUp != 0.00M && transactionId != string.Empty &&
+                                                        && customerPaymentId != string.Empty && refundAmount != 0.00M && transactionId != string.Empty &&
                                                         transactionId != "" && authorizationId != string.Empty && authorizationId != "")
                                                     {
-                                                        var response = gateway.Refund(customerProfileId, customerPaymentId, transactionId, amountTopUp);
+                                                        var response = gateway.Refund(customerProfileId, customerPaymentId, transactionId, refundAmount);
                                                         // Only response code "1" counts as success. No
                                                         // response, or any other code, throws before the
                                                         // name is saved or either record is deactivated.
