@@ -43,11 +43,10 @@ namespace net.authorize.sample
             controller.Execute();
 
             // get the response from the service (errors contained if any)
-            var response = controller.GetApiResponse();
 
             // The response can carry error messages instead of a success result, so callers must
             // check it.
-            return response;
+            return controller.GetApiResponse();
         }
     }
 }
