@@ -37,7 +37,7 @@ namespace CreditCardProcessing_Plugin
 
                 Entity transactionEntity = service.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, new ColumnSet(new string[] { "mtccc_regarding", "mtccc_regardingaccount", "mtccc_creditcard", "mtccc_amount", "mtccc_transactionid", "mtccc_transactionresult", "mtccc_transactiondate", "mtccc_authorizationid", "mtccc_name", "ownerid", "mtccc_order", "mtccc_invoice", "mtccc_authorizetransactionstatus","mtccc_capture" }));
 
-                Guid authorizeNetEntityUserId = transactionEntity.Contains("ownerid") ? transactionEntity.GetAttributeValue<EntityReference>("ownerid").Id : Guid.Empty;
+                Guid ownerId = transactionEntity.Contains("ownerid") ? transactionEntity.GetAttributeValue<EntityReference>("ownerid").Id : Guid.Empty;
 
                 string customerProfileId = "";
                 string customerPaymentId = "";
@@ -71,7 +71,7 @@ namespace CreditCardProcessing_Plugin
                                     Entity authoriseEntity = service.Retrieve("mtccc_authorization", paymentGateWay, new ColumnSet(new string[] { "mtccc_exceptionuser", "mtccc_paymentgateway", "mtccc_connectiontype", "mtccc_apitransactionkey", "mtccc_username", "mtccc_password", "mtccc_signature", "mtccc_apilogin" }));
                                     if (authoriseEntity != null)
                                     {
-                                        if (authorizeNetEntityUserId == (authoriseEntity.Contains("mtccc_exceptionuser") ? authoriseEntity.GetAttributeValue<EntityReference>("mtccc_exceptionuser").Id : Guid.Empty))
+                                        if (ownerId == (authoriseEntity.Contains("mtccc_exceptionuser") ? authoriseEntity.GetAttributeValue<EntityReference>("mtccc_exceptionuser").Id : Guid.Empty))
                                         {
                                             throw new InvalidPluginExecutionException("Unauthorized access.");
                                         }
